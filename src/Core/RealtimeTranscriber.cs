@@ -107,7 +107,7 @@ public sealed class RealtimeTranscriber : IAsyncDisposable
         // Whichever of confirmation, error or end arrives first wins; later results are ignored. A
         // close with no reason still counts as a problem.
         session.Ended += problem => answer.TrySetResult(
-            problem ?? new OpenAIProblem(ProblemKind.OtherError,
+            problem ?? new OpenAIProblem(ProblemKind.Other,
                 Detail: OpenAIProblem.DetailText("Problem_SessionClosed")));
         try
         {
@@ -124,7 +124,7 @@ public sealed class RealtimeTranscriber : IAsyncDisposable
             .ConfigureAwait(false);
         return first == answer.Task
             ? answer.Task.Result
-            : new OpenAIProblem(ProblemKind.OtherError,
+            : new OpenAIProblem(ProblemKind.Other,
                 Detail: OpenAIProblem.DetailText("Problem_NoAnswer"));
     }
 

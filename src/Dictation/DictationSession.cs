@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using ObreZa.Audio;
@@ -234,7 +235,7 @@ internal sealed class DictationSession
                 if (item is null) await realtime.CommitAsync().ConfigureAwait(false);
                 else await realtime.AppendAsync(item).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { Fail(new OpenAIProblem(ProblemKind.Connection, null, null, ex.GetBaseException().Message)); }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { Fail(new OpenAIProblem(ProblemKind.Network, null, null, ex.GetBaseException().Message)); }
         }
     }
 
@@ -295,7 +296,7 @@ internal sealed class DictationSession
         using var deadline = new CancellationTokenSource(FileWait);
         try { return (await OpenAIHttp.TranscribeAsync(_apiBase, _key!, Wav.Write(pcm), deadline.Token, _how).ConfigureAwait(false), null); }
         catch (OpenAIException ex) { return (null, ex.Problem); }
-        catch (OperationCanceledException) { return (null, new OpenAIProblem(ProblemKind.Connection, null, null, OpenAIProblem.DetailText("Problem_NoTranscript"))); }
+        catch (OperationCanceledException) { return (null, new OpenAIProblem(ProblemKind.Network, null, null, OpenAIProblem.DetailText("Problem_NoTranscript"))); }
     }
 
     private async Task FinishAsync()

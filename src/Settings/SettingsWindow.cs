@@ -349,7 +349,7 @@ public sealed class SettingsWindow : Window
             {
                 // Any failure except running out of memory is shown as a network problem with the
                 // innermost exception's message.
-                status.Text = new OpenAIProblem(ProblemKind.Network, message: e.GetBaseException().Message).Message;
+                status.Text = new OpenAIProblem(ProblemKind.Network, Detail: e.GetBaseException().Message).Message;
             }
             finally { test.IsEnabled = true; }
         }
