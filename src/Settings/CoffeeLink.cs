@@ -148,11 +148,11 @@ internal static class SettingsKit
     }
 
     /// <summary>The themed dropdown, bound to a property; an unknown value shows unselected.</summary>
-    public static ComboBox Choice<T>(string path, IEnumerable<(string Label, T Value)> items, double minWidth = 180)
+    public static ComboBox Choice<T>(string path, IEnumerable<(string Label, T Value)> items, double width = 180)
     {
         // The bound value is matched against each item's Tag. A value with no equal Tag leaves
         // nothing selected.
-        var combo = new ComboBox { MinWidth = minWidth, SelectedValuePath = "Tag" };
+        var combo = new ComboBox { MinWidth = width, SelectedValuePath = "Tag" };
         foreach (var (label, value) in items)
             combo.Items.Add(new ComboBoxItem { Content = label, Tag = value });
         combo.SetBinding(Selector.SelectedValueProperty,

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Controls;
@@ -166,7 +167,7 @@ public sealed class SettingsWindow : Window
         language.SelectionChanged += (_, _) =>
         {
             var code = language.SelectedValue as string ?? "";
-            preferences.Language = code.Length > 0 ? code : null;
+            preferences.Language = code;
             restart.Visibility = code == startedWith ? Visibility.Collapsed : Visibility.Visible;
         };
 
