@@ -167,7 +167,7 @@ public sealed class SettingsWindow : Window
         language.SelectionChanged += (_, _) =>
         {
             var code = language.SelectedValue as string ?? "";
-            preferences.Language = code;
+            preferences.Language = code.Length > 0 ? code : null;
             restart.Visibility = code == startedWith ? Visibility.Collapsed : Visibility.Visible;
         };
 
