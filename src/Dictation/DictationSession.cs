@@ -211,7 +211,7 @@ internal sealed class DictationSession
         realtime.Ended += problem => { if (problem is not null) Fail(problem); };
         try
         {
-            await realtime.ConnectAsync(_apiBase, _key).ConfigureAwait(false);
+            await realtime.ConnectAsync(_apiBase, _key!, CancellationToken.None).ConfigureAwait(false);
             _realtime = realtime;
             // Cancel may have found _realtime null before this point, so the socket is closed here
             // instead.
@@ -361,8 +361,8 @@ internal sealed class DictationSession
             // otherwise it carries the text the joiner took.
             text = _translateProblem is not null ? (final ?? "").Trim() : _joiner.Text;
         }
-        // Completed requires both no problem and every segment typed.
-        var outcome = problem is null && _typingResult == TypeResult.Typed ? Outcome.Completed : Outcome.Problem;
+        // Done requires both no problem and every segment typed.
+        var outcome = problem is null && _typingResult == TypeResult.Typed ? Outcome.Done : Outcome.Failed;
         End(new SessionResult(outcome, text, problem, _typingResult, transcribed));
     }
 
