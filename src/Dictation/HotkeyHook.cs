@@ -77,7 +77,7 @@ internal sealed class HotkeyHook : IDisposable
                 {
                     var down = wParam == WM_KEYDOWN || wParam == WM_SYSKEYDOWN;
                     var (signal, swallow) = _tracker.Feed(data.vkCode, down, data.time);
-                    if ((signal == HotkeySignal.Start || signal == HotkeySignal.Toggle) && _tracker.WinDown)
+                    if (signal is (HotkeySignal.HoldBegan or HotkeySignal.HoldTranslateBegan or HotkeySignal.Toggle or HotkeySignal.ToggleTranslate) && _tracker.WinDown)
                         SendInputOutput.MaskWinKey();
                     // This runs on the hook thread inside the callback, so it has to return
                     // quickly.
