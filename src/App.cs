@@ -37,7 +37,7 @@ internal sealed class App : Application
 
         if (Preferences.Shared.Language is { Length: > 0 } language)
             CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = Strings.Culture = CultureInfo.GetCultureInfo(language);
-        Hotkey.KeyNames = name => Strings.ResourceManager.GetString(name, Strings.Culture);
+        Hotkey.KeyNames = AppLanguage.Text;
 
         // --background is what the sign-in Run key passes (see Startup); --openai and --site point
         // the program at other servers, such as the stand-ins.

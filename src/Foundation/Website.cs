@@ -8,17 +8,11 @@ public static class Website
 {
     public enum Page { Home, WhatsNew, Support, Privacy }
 
-    private static Uri s_base = new("https://belsarel.com/voice/");
-
     /// <summary>
     /// Every page and site service is relative to this, so one start option (--site) moves them
-    /// all. Kept with a trailing slash, or relative addresses would replace its last segment.
+    /// all. It ends with a slash, or relative addresses would replace its last segment.
     /// </summary>
-    public static Uri Base
-    {
-        get => s_base;
-        set => s_base = value.AbsoluteUri.EndsWith('/') ? value : new Uri(value.AbsoluteUri + "/");
-    }
+    public static Uri Base { get; set; } = new("https://belsarel.com/voice/");
 
     /// <summary>Hands the address to Windows, which opens it in the default browser.</summary>
     public static void Open(string address) =>
