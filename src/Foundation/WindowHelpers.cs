@@ -8,10 +8,11 @@ namespace ObreZa.Foundation;
 /// <summary>What windows need from Windows: the apps' light or dark theme, the accent colour, the handle.</summary>
 public static class WindowHelpers
 {
-    private const string Personalize = @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
+    /// <summary>Where Windows keeps the apps' and the taskbar's light or dark choice.</summary>
+    internal const string Personalize = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
 
     /// <summary>Read from the registry on every call, so a theme switch shows on the next read.</summary>
-    public static bool IsDarkTheme => Registry.GetValue(@"HKEY_CURRENT_USER\" + Personalize, "AppsUseLightTheme", 1) is 0;
+    public static bool IsDarkTheme => Registry.GetValue(Personalize, "AppsUseLightTheme", 1) is 0;
 
     /// <summary>The accent Windows draws title bars with (stored as ABGR); the default blue without one.</summary>
     public static Color AccentColor =>
