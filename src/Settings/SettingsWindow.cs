@@ -151,7 +151,8 @@ public sealed class SettingsWindow : Window
         // The interface language, listed by name, with the language code as
         // value. A change takes effect on the next start; the restart row
         // lights up once the configured language differs from the running one.
-        var startedWith = preferences.Language ?? "";
+        var startedWith = Strings.Culture?.Name ?? "";
+        var configured = preferences.Language ?? "";
         var items = new List<(string Text, string Value)> { (Strings.Language_System_windows, "") };
         items.AddRange(AppLanguage.Languages.Select(l => (l.Name, l.Code)));
         var language = Choice("Language", items, width: 180);
@@ -160,9 +161,9 @@ public sealed class SettingsWindow : Window
         // the bind itself, ignoring any change the source raises during it, so
         // without the rebind a restored or reset language would stay unmarked.
         BindingOperations.ClearBinding(language, Selector.SelectedValueProperty);
-        language.SelectedValue = startedWith;
+        language.SelectedValue = configured;
         var restart = Row(Strings.Language_RestartNote, null, SettingsKit.Button(Strings.Language_RestartNow, App.Restart));
-        restart.Visibility = Visibility.Collapsed;
+        restart.Visibility = configured == startedWith ? Visibility.Collapsed : Visibility.Visible;
         RestartRow = restart;
         language.SelectionChanged += (_, _) =>
         {
@@ -342,8 +343,8 @@ public sealed class SettingsWindow : Window
             {
                 // A key without chat access still works for dictation; so the
                 // Realtime handshake is tried when the chat probe turns it down.
-                var problem = await OpenAIHttp.TestKeyAsync(OpenAI.ApiBase, key, CancellationToken.None)
-                    ?? await RealtimeTranscriber.CheckAsync(OpenAI.ApiBase, key, CancellationToken.None);
+                var problem = await OpenAIHttp.TestKeyAsync(OpenAI.ApiBase, key, CancellationToken.None) is null ? null
+                    : await RealtimeTranscriber.CheckAsync(OpenAI.ApiBase, key, CancellationToken.None);
                 status.Text = problem?.Message ?? Strings.Settings_KeyWorks;
             }
             catch (Exception e) when (e is not OutOfMemoryException)
