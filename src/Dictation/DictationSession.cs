@@ -323,6 +323,8 @@ internal sealed class DictationSession
 
         var rt = _realtime;
         if (rt != null) await rt.DisposeAsync().ConfigureAwait(false);
+        // Still connecting: the socket is closed once the sender is through with it.
+        else _ = send?.ContinueWith(_ => _realtime?.DisposeAsync().AsTask() ?? Task.CompletedTask, TaskScheduler.Default).Unwrap();
 
         // Cancel ends the session itself, and nothing is typed.
         if (_cancelled) return;

@@ -1,4 +1,5 @@
 using System.Text;
+using Microsoft.AspNetCore.Builder;
 using ObreZa.Audio;
 using ObreZa.Core;
 using ObreZa.Dictation;
@@ -15,9 +16,25 @@ public class DictationSessionTests : IAsyncLifetime
     private bool _fileFails;
     private readonly Target _window = new();
 
-    public async Task InitializeAsync() => _stub = await OpenAIStub.StartAsync("http://127.0.0.1:0", Key,
-        (model, _, _, _) => model != OpenAI.FileModel ? "Streamed words." : _fileFails ? throw new IOException("busy") : "Whole recording.",
-        (text, code) => $"{code}: {text}");
+    private TimeSpan _socketDelay;
+    private readonly TaskCompletionSource _socketClosed = new();
+
+    /// <summary>The stand-in, with its socket handshake held back by <see cref="_socketDelay"/> and its end reported.</summary>
+    public async Task InitializeAsync()
+    {
+        var app = OpenAIStub.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"], Key,
+            (model, _, _, _) => model != OpenAI.FileModel ? "Streamed words." : _fileFails ? throw new IOException("busy") : "Whole recording.",
+            (text, code) => $"{code}: {text}");
+        app.Use(async (context, next) =>
+        {
+            if (!context.WebSockets.IsWebSocketRequest) { await next(); return; }
+            await Task.Delay(_socketDelay);
+            await next();
+            _socketClosed.TrySetResult();
+        });
+        await app.StartAsync();
+        _stub = new OpenAIStub(app);
+    }
 
     public async Task DisposeAsync() => await _stub.DisposeAsync();
 
@@ -87,6 +104,14 @@ public class DictationSessionTests : IAsyncLifetime
         var result = await Dictate();
         Assert.Equal(new SessionResult(Outcome.Done, "Streamed words.", null, TypeResult.Typed, Transcribed: true), result);
         Assert.Equal("Streamed words.", _window.Typed.ToString());
+    }
+
+    [Fact]
+    public async Task A_socket_that_connects_after_the_session_ended_is_closed_all_the_same()
+    {
+        _socketDelay = TimeSpan.FromSeconds(3);
+        Assert.Equal(Outcome.Done, (await Dictate()).Outcome);
+        await _socketClosed.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]
