@@ -15,7 +15,7 @@ public static class RealtimeMessages
     /// The declared format is how the service reads appended bytes, so audio passed to Append must
     /// be PCM at this 24000 rate.
     /// </summary>
-    public static string SessionUpdate(string model = "gpt-live-transcribe") => JsonSerializer.Serialize(
+    public static string SessionUpdate(string model = OpenAI.RealtimeModel) => JsonSerializer.Serialize(
         new
         {
             type = "session.update",

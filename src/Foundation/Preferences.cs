@@ -25,8 +25,8 @@ public sealed class Preferences : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     HotkeyMode _mode;
-    string _holdKeys = "Ctrl+Win";
-    string _toggleKeys = "Ctrl+Win+Space";
+    string _holdKeys = Hotkey.DefaultHold;
+    string _toggleKeys = Hotkey.DefaultToggle;
     string _microphone = "";
     string _translateHoldKeys = "Ctrl+Win+Shift";
     string _translateToggleKeys = "Ctrl+Win+Shift+Space";

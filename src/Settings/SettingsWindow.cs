@@ -389,8 +389,8 @@ public sealed class SettingsWindow : Window
             Header(Strings.Settings_SectionKey),
             Card(keyRow, statusRow),
             Spacer(),
-            Card(SettingsParts.LinkLine(Strings.Settings_GetKey, () => Website.Open("https://platform.openai.com/api-keys"),
-                "https://platform.openai.com/api-keys", true, null, true)),
+            Card(SettingsParts.LinkLine(Strings.Settings_GetKey, () => Website.Open(OpenAI.KeysPage),
+                OpenAI.KeysPage, true, null, true)),
             Footer(Strings.Settings_PayNote));
     }
 
