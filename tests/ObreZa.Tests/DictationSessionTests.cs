@@ -29,8 +29,8 @@ public class DictationSessionTests : IAsyncLifetime
         {
             if (!context.WebSockets.IsWebSocketRequest) { await next(); return; }
             await Task.Delay(_socketDelay);
-            await next();
-            _socketClosed.TrySetResult();
+            // Closed or cut off, the connection is over either way.
+            try { await next(); } finally { _socketClosed.TrySetResult(); }
         });
         await app.StartAsync();
         _stub = new OpenAIStub(app);
