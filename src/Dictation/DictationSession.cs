@@ -301,10 +301,7 @@ internal sealed class DictationSession
 
     private async Task FinishAsync()
     {
-        var fileTask = _file!;
-        var tuple = await fileTask.ConfigureAwait(false);
-        var final = tuple.Text;
-        var fileProblem = tuple.Problem;
+        var (final, fileProblem) = await _file!.ConfigureAwait(false);
 
         // Only a failed file pass waits for the stream. An empty string from a too-short recording
         // counts as a result and types nothing.
@@ -424,9 +421,9 @@ internal sealed class DictationSession
             if (add.Length == 0 || _typingResult != TypeResult.Typed) continue;
 
             // Typing waits until the hotkey's modifiers are released.
-            var swaitSw = System.Diagnostics.Stopwatch.StartNew();
+            var waiting = System.Diagnostics.Stopwatch.StartNew();
             // Polls every 30 ms for up to 30 s, then types regardless.
-            while (_output.ModifiersDown() && !_cancelled && swaitSw.Elapsed < TimeSpan.FromSeconds(30))
+            while (_output.ModifiersDown() && !_cancelled && waiting.Elapsed < TimeSpan.FromSeconds(30))
                 Thread.Sleep(30);
 
             if (_cancelled) continue;

@@ -207,11 +207,11 @@ public sealed class UpdateNotifier
             ? string.Format(Strings.Update_Available, Format(pending.Version))
             : "Voice " + AppInfo.Version, null, SettingsKit.Buttons(spinner, checkNow, updateNow));
         // The row's own text line reports the check, spoken as it lands.
-        var status = (TextBlock)((StackPanel)((System.Windows.Controls.Panel)row).Children[0]).Children[0];
+        var status = (TextBlock)((StackPanel)row.Children[0]).Children[0];
         // Polite, so a screen reader reads the result without cutting off current speech.
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
 
-        async System.Threading.Tasks.Task CheckAndSay()
+        async Task CheckAndSay()
         {
             checkNow.IsEnabled = false;
             spinner.Visibility = Visibility.Visible;
